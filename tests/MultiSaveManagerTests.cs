@@ -30,9 +30,10 @@ namespace KSPMsM.Tests
 
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            url = "svn://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
             listener.Stop();
-            Exec("", "svnserve", "-d", "-r", dir + "/repo", "--listen-host", "127.0.0.1", "--listen-port", url.Split(':')[2], "--pid-file", "pid");
+            url = "svn://127.0.0.1:" + port;
+            Exec("", "svnserve", "-d", "-r", dir + "/repo", "--listen-host", "127.0.0.1", "--listen-port", port, "--pid-file", "pid");
         }
 
         public void Dispose()
