@@ -38,6 +38,8 @@ namespace KSPMsM
                 {
                     client.Authentication.DefaultCredentials = new NetworkCredential(user, password);
 
+                    client.Add(path, new SvnAddArgs { Force = true });
+
                     client.Commit(path, ca, out r);
 
                     // A null result means the commit found nothing to send, which still counts as

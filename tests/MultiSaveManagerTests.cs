@@ -62,8 +62,10 @@ namespace KSPMsM.Tests
         {
             Run("1\n");
             File.AppendAllText(dir + "/save/persistent.sfs", " edited");
+            File.WriteAllText(dir + "/save/new.craft", "SHIP");
             Assert.Matches("(?s)commited revision 2.*No changes", Run("2\n2\n"));
             Assert.Equal("GAME edited", Exec("", "svnlook", "cat", "repo", "persistent.sfs"));
+            Assert.Equal("SHIP", Exec("", "svnlook", "cat", "repo", "new.craft"));
         }
 
         [Fact]
@@ -76,9 +78,6 @@ namespace KSPMsM.Tests
             Assert.Matches("(?s)Password incorrectError: 170001.*Choose", Run("2\n", url, "wrong"));
         }
 
-        /// <summary>
-        /// Runs the program with its App.config pointed at this url and password.
-        /// </summary>
         private string Run(string input, string url = null, string password = "secret")
         {
             var config = dir + "/KSPMsM.dll.config";

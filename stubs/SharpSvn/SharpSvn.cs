@@ -44,7 +44,12 @@ namespace SharpSvn
 
     public class SvnCheckOutArgs : SvnClientArgs
     {
-        public SvnRevision Revision { get; set; } = SvnRevision.Head;
+        public SvnRevision Revision { get; set; }
+    }
+
+    public class SvnAddArgs : SvnClientArgs
+    {
+        public bool Force { get; set; }
     }
 
     public class SvnCommitArgs : SvnClientArgs
@@ -77,9 +82,12 @@ namespace SharpSvn
             return true;
         }
 
-        /// <summary>
-        /// The result is null when svn committed nothing.
-        /// </summary>
+        public bool Add(string path, SvnAddArgs args)
+        {
+            Run(args, "add", args.Force ? "--force" : "--depth=infinity", path);
+            return true;
+        }
+
         public bool Commit(string path, SvnCommitArgs args, out SvnCommitResult result)
         {
             var c = Authentication.DefaultCredentials;
