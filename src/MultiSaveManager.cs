@@ -128,8 +128,6 @@ namespace KSPMsM
 
                 Console.Write("\n\n");
 
-                i = 0;
-
                 Console.Write(
                     "Choose an option : \n\n1 - Obtain the save \n2 - Update the repository \n3 - Quit KSP MsM\n\n>");
 
